@@ -36,9 +36,9 @@ internal static class BoundaryOverlayDrawer
             return;
         }
 
-        DrawBorder(map, PlayableAreaUtility.GetBuildableBorder(map), settings.BuildableOverlayColor);
-        DrawBorder(map, PlayableAreaUtility.GetZoneBorder(map), settings.ZoneOverlayColor);
-        DrawBorder(map, PlayableAreaUtility.GetSettlementBorder(map), settings.SettlementOverlayColor);
+        DrawBorder(map, PlayableAreaUtility.GetBuildableBorder(map), (SimpleColor)settings.BuildableOverlayColor);
+        DrawBorder(map, PlayableAreaUtility.GetZoneBorder(map), (SimpleColor)settings.ZoneOverlayColor);
+        DrawBorder(map, PlayableAreaUtility.GetSettlementBorder(map), (SimpleColor)settings.SettlementOverlayColor);
     }
 
     /// <summary>

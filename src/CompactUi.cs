@@ -69,7 +69,7 @@ internal static class CompactUi
         listing.Gap(4f);
     }
 
-    internal static void DrawSectionHeader(Listing_Standard listing, string title, string subtitle, bool controlsEnabled)
+    internal static void DrawSectionHeader(Listing_Standard listing, string title, string subtitle, bool controlsEnabled = true)
     {
         Rect rect = listing.GetRect(64f);
         Widgets.DrawMenuSection(rect);
@@ -94,7 +94,7 @@ internal static class CompactUi
         listing.Gap(2f);
     }
 
-    internal static void DrawInfoBox(Listing_Standard listing, string text, InfoTone tone)
+    internal static void DrawInfoBox(Listing_Standard listing, string text, InfoTone tone = InfoTone.Neutral)
     {
         // The box is a fixed 52 pixels high and does not grow with the text.
         Rect rect = listing.GetRect(52f);
@@ -175,15 +175,15 @@ internal static class CompactUi
         return result;
     }
 
-    internal static bool DrawNavigationButton(Listing_Standard listing, string label, bool selected)
+    internal static bool DrawNavigationButton(Listing_Standard listing, string label, bool active = false)
     {
         var oldColor = GUI.color;
-        GUI.color = selected ? AccentColor : new Color(0.9f, 0.9f, 0.9f);
+        GUI.color = active ? AccentColor : new Color(0.9f, 0.9f, 0.9f);
         bool result = listing.ButtonText(label);
         GUI.color = oldColor;
         // Clicking the entry that is already selected returns false, so callers only react when
         // the page actually changes.
-        return !selected && result;
+        return !active && result;
     }
 
     /// <summary>

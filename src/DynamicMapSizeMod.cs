@@ -349,6 +349,12 @@ namespace DynamicMapSize
     /// </summary>
     public sealed class DynamicMapSizeSettings : ModSettings
     {
+        public const int MinSizePerDimension = 30;
+        public const int MaxSizePerDimension = 1000;
+        public const int DefaultMapTiles = 250;
+        public const int RecommendedMinDimension = 250;
+        public const int RecommendedMaxDimension = 350;
+
         public int MapWidth = 250;
         public int MapHeight = 250;
         /// <summary>

@@ -479,12 +479,12 @@ namespace DynamicMapSize
         }
 
         /// <summary>
-        /// Only the High tier uses the warning tone; every other tier is neutral.
+        /// Only the Extreme tier uses the warning tone; every other tier is neutral.
         /// </summary>
         private static void DrawPerformanceIndicator(Listing_Standard listing, int width, int height)
         {
             DynamicMapSizePerformanceTier tier = DynamicMapSizePresetUtility.GetPerformanceTier(width, height);
-            CompactUi.InfoTone tone = tier == DynamicMapSizePerformanceTier.High
+            CompactUi.InfoTone tone = tier == DynamicMapSizePerformanceTier.Extreme
                 ? CompactUi.InfoTone.Warning
                 : CompactUi.InfoTone.Neutral;
             CompactUi.DrawInfoBox(listing, DynamicMapSizeText.PerformanceTier(tier), tone);
