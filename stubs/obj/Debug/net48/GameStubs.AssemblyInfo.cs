@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GameStubs")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+a84c6b2cb7d276748f0ee80f15be4b8a86b310a8")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b7ecfb626a80dd42a3c8c399988c1de11578f3f7")]
 [assembly: System.Reflection.AssemblyProductAttribute("GameStubs")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GameStubs")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
