@@ -179,13 +179,15 @@ namespace DynamicMapSize
         private int chosenWidth;
         private int chosenHeight;
         private readonly Action onConfirm;
+        private readonly object[] context;
 
         public override Vector2 InitialSize => new Vector2(620f, 380f);
 
         /// <summary>
-        /// onConfirm may be null; it runs after Apply, or after Continue in orbit.
+        /// onConfirm may be null; it runs after Apply, or after Continue in orbit. context holds
+        /// the settle call's arguments for the orbit check.
         /// </summary>
-        public Dialog_NextMapSizePrompt(Action onConfirm = null)
+        public Dialog_NextMapSizePrompt(Action onConfirm = null, object[] context = null)
         {
             this.doCloseX = true;
             this.forcePause = true;
@@ -193,6 +195,7 @@ namespace DynamicMapSize
             this.closeOnClickedOutside = false;
             this.closeOnAccept = false;
             this.onConfirm = onConfirm;
+            this.context = context;
 
             var settings = DynamicMapSizeSettingsProvider.ActiveSettings;
             // Falls back to 250x250 when there are no active settings.
@@ -214,7 +217,7 @@ namespace DynamicMapSize
 
             // In orbit the sliders are not drawn and no size is stored; continuing runs the
             // callback with the settings unchanged.
-            if (OdysseyOrbitUtility.IsOrbitContext())
+            if (OdysseyOrbitUtility.IsOrbitContextForArguments(context))
             {
                 CompactUi.DrawInfoBox(
                     listing,

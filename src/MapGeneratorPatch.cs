@@ -236,9 +236,8 @@ namespace DynamicMapSize
         }
 
         /// <summary>
-        /// The ambient check runs first, so while the current map or selection is orbit, every
-        /// generation counts as orbit whatever its arguments; otherwise each argument is inspected,
-        /// and one match is enough.
+        /// Each argument is inspected, and one match is enough; the map being made decides, not
+        /// the map on screen. Only without arguments does the ambient check answer.
         /// </summary>
         public static bool IsOrbitContextForArguments(object[] args)
         {
@@ -247,14 +246,9 @@ namespace DynamicMapSize
                 return false;
             }
 
-            if (IsOrbitContext())
-            {
-                return true;
-            }
-
             if (args == null || args.Length == 0)
             {
-                return false;
+                return IsOrbitContext();
             }
 
             foreach (object arg in args)

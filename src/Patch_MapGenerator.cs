@@ -152,10 +152,9 @@ namespace DynamicMapSize
         public static bool IsOrbitContextForArguments(object[] args)
         {
             if (!IsOdysseyActive()) return false;
-            // A true global context makes every argument irrelevant, so the argument scan is
-            // skipped.
-            if (IsOrbitContext()) return true;
-            if (args == null || args.Length == 0) return false;
+            // The map being made decides, not the map on screen; only without arguments does the
+            // ambient check answer.
+            if (args == null || args.Length == 0) return IsOrbitContext();
 
             foreach (object item in args)
             {

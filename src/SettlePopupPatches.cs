@@ -22,7 +22,11 @@ namespace DynamicMapSize
         private static bool bypassPrompt;
         internal static bool IsBypassActive => bypassPrompt;
 
-        internal static void RunWithPrompt(System.Action continueAction)
+        /// <summary>
+        /// context holds the settle call's arguments, so the settled tile decides the orbit check
+        /// rather than the map on screen.
+        /// </summary>
+        internal static void RunWithPrompt(System.Action continueAction, object[] context = null)
         {
             if (continueAction == null) return;
 
@@ -31,7 +35,7 @@ namespace DynamicMapSize
                 continueAction();
                 return;
             }
-            if (OdysseyOrbitUtility.IsOrbitContext())
+            if (OdysseyOrbitUtility.IsOrbitContextForArguments(context))
             {
                 continueAction();
                 return;
@@ -67,7 +71,7 @@ namespace DynamicMapSize
                 {
                     bypassPrompt = false;
                 }
-            }));
+            }, context));
         }
     }
 
@@ -100,13 +104,13 @@ namespace DynamicMapSize
         /// Replaces the command's action with one that routes through the prompt, keeping the
         /// original delegate to run afterwards.
         /// </summary>
-        public static void Postfix(object __result)
+        public static void Postfix(object __result, object[] __args)
         {
             if (!(__result is Command_Action commandAction) || commandAction.action == null)
                 return;
 
             System.Action originalAction = commandAction.action;
-            commandAction.action = () => SettlePopupFlow.RunWithPrompt(originalAction);
+            commandAction.action = () => SettlePopupFlow.RunWithPrompt(originalAction, __args);
         }
     }
 
@@ -173,7 +177,7 @@ namespace DynamicMapSize
             if (__instance == null || __0 == null || SettlePopupFlow.IsBypassActive || arrivedMethod == null)
                 return true;
 
-            SettlePopupFlow.RunWithPrompt(() => arrivedMethod.Invoke(__instance, new[] { __0 }));
+            SettlePopupFlow.RunWithPrompt(() => arrivedMethod.Invoke(__instance, new[] { __0 }), new[] { __0 });
             return false;
         }
     }

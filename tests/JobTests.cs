@@ -184,6 +184,14 @@ namespace DynamicMapSize.Tests
             var orbit = new MapParent { def = new WorldObjectDef { defName = "OrbitalPlatform", label = "orbital platform" } };
             Assert.Equal("250x250", Size(MapGenerator.GenerateMap(new IntVec3(250, 1, 250), orbit, null)));
             Assert.True(Settings.NextMapOnlyPending);
+
+            // While the orbit map is on screen, a ground map and a settle still get the override.
+            Assert.Equal("300x250", Size(NewMap()));
+            var caravan = new Caravan { Tile = 3, def = new WorldObjectDef { defName = "Caravan", label = "caravan" } };
+            ((Command_Action)SettleInEmptyTileUtility.SettleCommand(caravan)).action();
+            Click("Width", "400"); Click("Apply and continue");
+            Frame();
+            Assert.Equal("400x250", Size(Current.Game.Maps.Last()));
         }
     }
 }
