@@ -41,7 +41,7 @@ Find.WindowStack.WindowOfType<Dialog_ModSettings>().Close();
 
 Step("3. Hotkey opens the settings; choose a new shortcut");
 Input.Hold(Settings().SettingsHotkey);
-Current.Game.Tick();
+Current.Game.OnGUI();
 Input.Release(KeyCode.RightShift);
 Click("Utilities"); Click("Choose shortcut key");
 Frame();

@@ -4,7 +4,7 @@
  * DynamicMapSizeSettings instance that every window and utility here reads and writes. The
  * settings window, the settle prompt and the resize prompt all edit the same MapWidth, MapHeight
  * and NextMapOnlyPending fields and save them through WriteSettings. DynamicMapSizeGameComponent
- * polls a hotkey each tick to open the settings window. Resizing goes through
+ * polls a hotkey on each GUI pass to open the settings window. Resizing goes through
  * CurrentMapResizeUtility, which removes the current map, regenerates its parent at the requested
  * size through reflection and respawns the colony's pawns, falling back to the old size when
  * generation fails.
@@ -253,9 +253,9 @@ namespace DynamicMapSize
         public bool NextMapOnlyPending;
         /// <summary>
         /// ExposeData sets this to true on every pass, so the F8 rewrite there happens at most once
-        /// per settings file.
+        /// per settings file. New settings start true, since only a file without the key needs it.
         /// </summary>
-        public bool MigratedRightShiftDefault;
+        public bool MigratedRightShiftDefault = true;
         public bool PopupEnabled = true;
         public KeyCode SettingsHotkey = KeyCode.RightShift;
 
@@ -413,8 +413,8 @@ namespace DynamicMapSize
     public sealed class DynamicMapSizeGameComponent : GameComponent
     {
         /// <summary>
-        /// Records whether the hotkey was held on the previous tick, so the window opens only when
-        /// the key goes from up to down.
+        /// Records whether the hotkey was held on the previous GUI pass, so the window opens only
+        /// when the key goes from up to down.
         /// </summary>
         private bool hotkeyWasDown;
 
@@ -423,12 +423,12 @@ namespace DynamicMapSize
         }
 
         /// <summary>
-        /// Example: a key held for five ticks reads as down each tick, but only the first tick sees
-        /// hotkeyWasDown false, so the window opens once. Resetting the flag when settings are
-        /// missing or the key is disabled means that a newly assigned key already held opens the
-        /// window on the next tick.
+        /// Runs on GUI passes, which go on while the game is paused. Example: a key held for five
+        /// passes reads as down each time, but only the first sees hotkeyWasDown false, so the
+        /// window opens once. Resetting the flag when settings are missing or the key is disabled
+        /// means that a newly assigned key already held opens the window on the next pass.
         /// </summary>
-        public override void GameComponentTick()
+        public override void GameComponentOnGUI()
         {
             var settings = DynamicMapSizeMod.Settings;
             if (settings == null)

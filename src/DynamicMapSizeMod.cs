@@ -1,11 +1,11 @@
 /*
  * Holds the settings model with its save and load logic, the size preset tables, the mod entry
  * point that owns the settings window, and a per-game component. The mod constructor loads the
- * global settings and applies Harmony patches. Each tick the game component polls the shortcut key
- * and opens the settings window on a fresh press, and each frame it draws the map overlay. It can
- * also keep a per-save copy of the settings, seeded from the global ones on first request. The
- * settings are clamped before drawing, after loading and whenever they are copied or handed out
- * per save.
+ * global settings and applies Harmony patches. On each GUI pass, paused or not, the game component
+ * polls the shortcut key and opens the settings window on a fresh press, and each frame it draws
+ * the map overlay. It can also keep a per-save copy of the settings, seeded from the global ones on
+ * first request. The settings are clamped before drawing, after loading and whenever they are
+ * copied or handed out per save.
  */
 using HarmonyLib;
 using RimWorld;
@@ -17,8 +17,8 @@ namespace DynamicMapSize
     public sealed class DynamicMapSizeGameComponent : GameComponent
     {
         /// <summary>
-        /// Key state from the previous tick. The window opens only on the up-to-down transition, so
-        /// holding the key down opens it just once.
+        /// Key state from the previous GUI pass. The window opens only on the up-to-down transition,
+        /// so holding the key down opens it just once.
         /// </summary>
         private bool hotkeyWasDown;
         /// <summary>
@@ -54,7 +54,7 @@ namespace DynamicMapSize
             return perSaveSettings;
         }
 
-        public override void GameComponentTick()
+        public override void GameComponentOnGUI()
         {
             DynamicMapSizeSettings globalSettings = DynamicMapSizeSettingsProvider.GlobalSettings;
 
@@ -365,7 +365,10 @@ namespace DynamicMapSize
         public bool NextMapOnlyPending;
         public bool PopupEnabled = true;
         public KeyCode SettingsHotkey = KeyCode.RightShift;
-        public bool MigratedRightShiftDefault;
+        /// <summary>
+        /// New settings start true; only a file saved without the key loads false and is migrated.
+        /// </summary>
+        public bool MigratedRightShiftDefault = true;
         public bool UsePerSaveSettings;
         public bool ShowExperimentalTools = true;
         public bool OverridePlayableArea;

@@ -193,7 +193,7 @@ namespace Verse
 
     public abstract class GameComponent : IExposable
     {
-        public virtual void GameComponentTick() { }
+        public virtual void GameComponentOnGUI() { }
         public virtual void GameComponentUpdate() { }
         public virtual void ExposeData() { }
     }
@@ -225,8 +225,8 @@ namespace Verse
             if (CurrentMap == map) CurrentMap = Maps.FirstOrDefault();
         }
 
-        /// <summary>One game tick and one frame, as the host's loop calls them.</summary>
-        public void Tick() => components.ForEach(c => c.GameComponentTick());
+        /// <summary>One GUI pass and one frame, as the host's loop calls them; both go on while paused.</summary>
+        public void OnGUI() => components.ForEach(c => c.GameComponentOnGUI());
         public void Update() => components.ForEach(c => c.GameComponentUpdate());
     }
 

@@ -43,11 +43,22 @@ namespace DynamicMapSize.Tests
         public void HotkeyOpensSettingsOnceAndShortcutDialogSetsKey()
         {
             Start();
+            // Paused: the host runs GUI passes but no ticks.
             Input.Hold(KeyCode.RightShift);
-            Current.Game.Tick();
-            Current.Game.Tick();
+            Current.Game.OnGUI();
+            Current.Game.OnGUI();
             Assert.Single(Find.WindowStack.Windows.OfType<Dialog_ModSettings>());
+            // A fresh install saving LeftShift keeps it.
             Click("Utilities"); Click("Choose shortcut key");
+            Frame();
+            Event.current = new Event { type = EventType.KeyDown, keyCode = KeyCode.LeftShift };
+            Frame();
+            Assert.Equal(KeyCode.LeftShift, Settings.SettingsHotkey);
+            var saved = new DynamicMapSizeSettings();
+            Scribe.LoadFromFile(Path.Combine(GenFilePaths.ConfigFolderPath, "Mod_selretor.dynamicmapsize_DynamicMapSizeMod.xml"), saved);
+            Assert.Equal(KeyCode.LeftShift, saved.SettingsHotkey);
+
+            Click("Choose shortcut key");
             Frame();
             Event.current = new Event { type = EventType.KeyDown, keyCode = KeyCode.F8 };
             Frame();

@@ -147,7 +147,7 @@ namespace DynamicMapSize.Tests
 
             Find.WindowStack.WindowOfType<Dialog_ModSettings>().Close();
             Input.Hold(KeyCode.RightShift);
-            Current.Game.Tick();
+            Current.Game.OnGUI();
             Assert.Empty(Find.WindowStack.Windows);
         }
 
