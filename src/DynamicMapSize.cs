@@ -795,8 +795,10 @@ namespace DynamicMapSize
                 pawn.DeSpawn(DestroyMode.Vanish);
             }
 
+            // If removal fails the old map is still in place, so the pawns go back onto it.
             if (!TryDeinitAndRemoveMap(sourceMap, out failureReason))
             {
+                RespawnPawns(sourceMap, respawnPawns);
                 RestoreSettingsOnFailure(settings, previousWidth, previousHeight, previousNextMapOnlyPending);
                 return false;
             }
