@@ -192,7 +192,7 @@ namespace DynamicMapSize
 
             if (!settings.PopupEnabled)
             {
-                return "Override mode: vanilla map generation unless changed in the settle popup.";
+                return "Override mode: vanilla map generation; the settle popup is disabled.";
             }
 
             return "Override mode: settle popup only.";

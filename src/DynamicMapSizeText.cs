@@ -393,7 +393,7 @@ namespace DynamicMapSize
             internal const string OverrideModePopupOnly =
                 "Override mode: settle popup only.";
             internal const string OverrideModeInactive =
-                "Override mode: vanilla map generation unless changed in the settle popup.";
+                "Override mode: vanilla map generation; the settle popup is disabled.";
 
 
             // Status wording
