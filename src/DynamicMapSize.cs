@@ -241,14 +241,14 @@ namespace DynamicMapSize
         /// <summary>
         /// Derived area bounds: 30 × 30 = 900 and 1000 × 1000 = 1,000,000 cells.
         /// </summary>
-        public const int MinMapPixels = MinSizePerDimension * MinSizePerDimension;
-        public const int MaxMapPixels = MaxSizePerDimension * MaxSizePerDimension;
-        public const int DefaultMapTiles = 250;
+        public const int MinMapCells = MinSizePerDimension * MinSizePerDimension;
+        public const int MaxMapCells = MaxSizePerDimension * MaxSizePerDimension;
+        public const int DefaultMapDimension = 250;
         public const int RecommendedMinDimension = 250;
         public const int RecommendedMaxDimension = 350;
 
-        public int MapWidth = DefaultMapTiles;
-        public int MapHeight = DefaultMapTiles;
+        public int MapWidth = DefaultMapDimension;
+        public int MapHeight = DefaultMapDimension;
         public bool AlwaysOverride;
         public bool NextMapOnlyPending;
         /// <summary>
@@ -292,8 +292,8 @@ namespace DynamicMapSize
             // Older files stored one square size under mapSize, which serves as the fallback for
             // the separate keys. For example, a file with mapSize 300 and no mapWidth or mapHeight
             // loads as 300x300, and a file with none of these keys loads as 250x250.
-            int legacyMapSize = DefaultMapTiles;
-            Scribe_Values.Look(ref legacyMapSize, "mapSize", DefaultMapTiles);
+            int legacyMapSize = DefaultMapDimension;
+            Scribe_Values.Look(ref legacyMapSize, "mapSize", DefaultMapDimension);
             Scribe_Values.Look(ref MapWidth, "mapWidth", legacyMapSize);
             Scribe_Values.Look(ref MapHeight, "mapHeight", legacyMapSize);
             Scribe_Values.Look(ref AlwaysOverride, "alwaysOverride", false);
@@ -477,8 +477,8 @@ namespace DynamicMapSize
             this.onConfirm = onConfirm;
 
             // Starts from the saved size, or from 250x250 when Settings is not available.
-            chosenWidth = DynamicMapSizeMod.Settings?.MapWidth ?? DynamicMapSizeSettings.DefaultMapTiles;
-            chosenHeight = DynamicMapSizeMod.Settings?.MapHeight ?? DynamicMapSizeSettings.DefaultMapTiles;
+            chosenWidth = DynamicMapSizeMod.Settings?.MapWidth ?? DynamicMapSizeSettings.DefaultMapDimension;
+            chosenHeight = DynamicMapSizeMod.Settings?.MapHeight ?? DynamicMapSizeSettings.DefaultMapDimension;
         }
 
         public override void DoWindowContents(Rect inRect)

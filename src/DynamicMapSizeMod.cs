@@ -351,7 +351,7 @@ namespace DynamicMapSize
     {
         public const int MinSizePerDimension = 30;
         public const int MaxSizePerDimension = 1000;
-        public const int DefaultMapTiles = 250;
+        public const int DefaultMapDimension = 250;
         public const int RecommendedMinDimension = 250;
         public const int RecommendedMaxDimension = 350;
 
