@@ -33,24 +33,24 @@ namespace DynamicMapSize
             Listing_Standard listing = new Listing_Standard();
             CompactUi.Begin(listing, inRect);
             CompactUi.DrawSectionHeader(listing, "Import / Export", "Copy or paste a portable settings profile as plain JSON text.");
-            Rect rect = listing.GetRect(330f);
+            Rect textRect = listing.GetRect(330f);
             // TextArea returns the edited text every frame, so transferText holds exactly what the
             // user sees and what Apply will parse.
-            transferText = Widgets.TextArea(rect, transferText ?? string.Empty);
+            transferText = Widgets.TextArea(textRect, transferText ?? string.Empty);
             CompactUi.SectionGap(listing);
-            Rect rect2 = listing.GetRect(36f);
+            Rect clipboardRowRect = listing.GetRect(36f);
             // The button callbacks only set flags, and the actions run after listing.End(), so the
             // layout is finished before the text changes or the window closes.
             bool copyClicked = false;
             bool pasteClicked = false;
-            CompactUi.DrawTwoButtons(rect2, "Copy export text", "Paste clipboard",
+            CompactUi.DrawTwoButtons(clipboardRowRect, "Copy export text", "Paste clipboard",
                 () => copyClicked = true,
                 () => pasteClicked = true);
 
-            Rect rect3 = listing.GetRect(36f);
+            Rect applyRowRect = listing.GetRect(36f);
             bool applyClicked = false;
             bool closeClicked = false;
-            CompactUi.DrawTwoButtons(rect3, "Apply import", "Close",
+            CompactUi.DrawTwoButtons(applyRowRect, "Apply import", "Close",
                 () => applyClicked = true,
                 () => closeClicked = true);
 

@@ -925,21 +925,21 @@ namespace DynamicMapSize
                 return false;
             }
 
-            var removeWithMethod = AccessTools.Method(typeof(Game), "DeinitAndRemoveMap", new[] { typeof(Map), typeof(bool) });
-            var removeNoParamMethod = AccessTools.Method(typeof(Game), "DeinitAndRemoveMap", new[] { typeof(Map) });
+            var twoArgMethod = AccessTools.Method(typeof(Game), "DeinitAndRemoveMap", new[] { typeof(Map), typeof(bool) });
+            var oneArgMethod = AccessTools.Method(typeof(Game), "DeinitAndRemoveMap", new[] { typeof(Map) });
 
             try
             {
-                if (removeWithMethod != null)
+                if (twoArgMethod != null)
                 {
-                    removeWithMethod.Invoke(game, new object[] { map, true });
+                    twoArgMethod.Invoke(game, new object[] { map, true });
                     failureReason = null;
                     return true;
                 }
 
-                if (removeNoParamMethod != null)
+                if (oneArgMethod != null)
                 {
-                    removeNoParamMethod.Invoke(game, new object[] { map });
+                    oneArgMethod.Invoke(game, new object[] { map });
                     failureReason = null;
                     return true;
                 }

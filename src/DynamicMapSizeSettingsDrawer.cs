@@ -39,16 +39,15 @@ namespace DynamicMapSize
         /// </summary>
         internal void Draw(Rect inRect, ref Vector2 scrollPosition, ref float contentHeight)
         {
-            Rect rect = inRect;
             // The view is 16 px narrower than the viewport to leave room for the vertical
             // scrollbar, and at least one pixel taller so scrolling is always possible. Example: a
             // 600 px viewport with 900 px measured last frame gives a 900 px view; with 400 px
             // measured it gives 601 px.
-            Rect rect2 = new Rect(0f, 0f, rect.width - 16f, Mathf.Max(contentHeight, rect.height + 1f));
+            Rect viewRect = new Rect(0f, 0f, inRect.width - 16f, Mathf.Max(contentHeight, inRect.height + 1f));
 
-            Widgets.BeginScrollView(rect, ref scrollPosition, rect2);
+            Widgets.BeginScrollView(inRect, ref scrollPosition, viewRect);
             Listing_Standard listing = new Listing_Standard();
-            CompactUi.Begin(listing, rect2);
+            CompactUi.Begin(listing, viewRect);
             // Evaluated once per frame so every section drawn below sees the same lock state.
             bool controlsEnabled = CanEditSettings();
 
@@ -77,7 +76,7 @@ namespace DynamicMapSize
             float measuredHeight = listing.CurHeight + 12f;
             listing.End();
             Widgets.EndScrollView();
-            contentHeight = Mathf.Max(rect.height + 1f, measuredHeight);
+            contentHeight = Mathf.Max(inRect.height + 1f, measuredHeight);
         }
 
         /// <summary>

@@ -273,14 +273,14 @@ namespace DynamicMapSize
                 return false;
             }
 
-            bool hasExposedToSpace;
-            if (TryGetBoolMember(map, "ExposedToSpace", out hasExposedToSpace) && hasExposedToSpace)
+            bool exposedToSpace;
+            if (TryGetBoolMember(map, "ExposedToSpace", out exposedToSpace) && exposedToSpace)
             {
                 return true;
             }
 
-            bool hasIsSpace;
-            if (TryGetBoolMember(map, "IsSpace", out hasIsSpace) && hasIsSpace)
+            bool isSpace;
+            if (TryGetBoolMember(map, "IsSpace", out isSpace) && isSpace)
             {
                 return true;
             }
@@ -465,29 +465,28 @@ namespace DynamicMapSize
 
             // Allowed coordinates run from 6 to size minus 7; on a 250-wide map x is clamped into
             // 6..243, so a drop at x = 2 lands at x = 6.
-            const int minEdgeMargin = EdgeMargin;
-            int minA = minEdgeMargin;
-            int minB = minEdgeMargin;
-            int maxA = __1.Size.x - minEdgeMargin - 1;
-            int maxB = __1.Size.z - minEdgeMargin - 1;
+            int minX = EdgeMargin;
+            int minZ = EdgeMargin;
+            int maxX = __1.Size.x - EdgeMargin - 1;
+            int maxZ = __1.Size.z - EdgeMargin - 1;
 
             // For tiny test maps, margin can exceed usable space.
-            if (maxA < minA)
+            if (maxX < minX)
             {
-                // On a 10-wide map maxA would be 10 - 6 - 1 = 3, below 6, so the whole 0..9 range
+                // On a 10-wide map maxX would be 10 - 6 - 1 = 3, below 6, so the whole 0..9 range
                 // is used and Clamp never receives an inverted window.
-                minA = 0;
-                maxA = __1.Size.x - 1;
+                minX = 0;
+                maxX = __1.Size.x - 1;
             }
 
-            if (maxB < minB)
+            if (maxZ < minZ)
             {
-                minB = 0;
-                maxB = __1.Size.z - 1;
+                minZ = 0;
+                maxZ = __1.Size.z - 1;
             }
 
-            int clampedX = Mathf.Clamp(__2.x, minA, maxA);
-            int clampedZ = Mathf.Clamp(__2.z, minB, maxB);
+            int clampedX = Mathf.Clamp(__2.x, minX, maxX);
+            int clampedZ = Mathf.Clamp(__2.z, minZ, maxZ);
 
             // The cell is rebuilt only when a coordinate moved, and y is kept; an in-range drop
             // passes through untouched.

@@ -227,15 +227,15 @@ namespace DynamicMapSize
             value = false;
             if (instance == null || memberName.NullOrEmpty()) return false;
 
-            var t = instance.GetType();
-            var property = AccessTools.Property(t, memberName);
+            var type = instance.GetType();
+            var property = AccessTools.Property(type, memberName);
             if (property != null && property.PropertyType == typeof(bool))
             {
                 value = (bool)property.GetValue(instance, null);
                 return true;
             }
 
-            var method = AccessTools.Method(t, "get_" + memberName);
+            var method = AccessTools.Method(type, "get_" + memberName);
             if (method != null && method.ReturnType == typeof(bool) && method.GetParameters().Length == 0)
             {
                 value = (bool)method.Invoke(instance, null);
@@ -254,22 +254,22 @@ namespace DynamicMapSize
             value = null;
             if (instance == null || memberName.NullOrEmpty()) return false;
 
-            var t = instance.GetType();
-            var property = AccessTools.Property(t, memberName);
+            var type = instance.GetType();
+            var property = AccessTools.Property(type, memberName);
             if (property != null && property.GetIndexParameters().Length == 0)
             {
                 value = property.GetValue(instance, null);
                 return true;
             }
 
-            var field = AccessTools.Field(t, memberName);
+            var field = AccessTools.Field(type, memberName);
             if (field != null)
             {
                 value = field.GetValue(instance);
                 return true;
             }
 
-            var method = AccessTools.Method(t, "get_" + memberName);
+            var method = AccessTools.Method(type, "get_" + memberName);
             if (method != null && method.GetParameters().Length == 0)
             {
                 value = method.Invoke(instance, null);
