@@ -39,8 +39,8 @@ public static class CurrentMapResizeUtility
         }
 
         // Both sides are forced into 30..1000; e.g. a request of 1200x10 becomes 1000x30.
-        width = Math.Max(30, Math.Min(width, 1000));
-        height = Math.Max(30, Math.Min(height, 1000));
+        width = Math.Max(DynamicMapSizeSettings.MinSizePerDimension, Math.Min(width, DynamicMapSizeSettings.MaxSizePerDimension));
+        height = Math.Max(DynamicMapSizeSettings.MinSizePerDimension, Math.Min(height, DynamicMapSizeSettings.MaxSizePerDimension));
 
         var settings = DynamicMapSizeSettingsProvider.ActiveSettings;
         int previousWidth = 0;

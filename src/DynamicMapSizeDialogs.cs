@@ -33,8 +33,14 @@ namespace DynamicMapSize
         public Dialog_CurrentMapResizePrompt(int initialWidth, int initialHeight, Action<int, int> onApplied)
         {
             this.onApplied = onApplied;
-            this.chosenWidth = Mathf.Clamp(initialWidth, 30, 1000);
-            this.chosenHeight = Mathf.Clamp(initialHeight, 30, 1000);
+            this.chosenWidth = Mathf.Clamp(
+                initialWidth,
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension);
+            this.chosenHeight = Mathf.Clamp(
+                initialHeight,
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension);
             // Pauses the game while open. Enter does not close it and clicks outside are absorbed,
             // so only the footer buttons or the close X end it.
             this.forcePause = true;
@@ -97,10 +103,10 @@ namespace DynamicMapSize
                 listing,
                 DynamicMapSizeText.WidthValue(width),
                 ref width,
-                30,
-                1000,
-                30.ToString(),
-                1000.ToString()
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension,
+                DynamicMapSizeSettings.MinSizePerDimension.ToString(),
+                DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
             chosenWidth = width;
 
@@ -109,15 +115,17 @@ namespace DynamicMapSize
                 listing,
                 DynamicMapSizeText.HeightValue(height),
                 ref height,
-                30,
-                1000,
-                30.ToString(),
-                1000.ToString()
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension,
+                DynamicMapSizeSettings.MinSizePerDimension.ToString(),
+                DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
             chosenHeight = height;
 
             listing.Label(DynamicMapSizeText.TargetMapRerollSize(chosenWidth, chosenHeight));
-            listing.Label(DynamicMapSizeText.RecommendedSize(250, 350));
+            listing.Label(DynamicMapSizeText.RecommendedSize(
+                DynamicMapSizeSettings.RecommendedMinDimension,
+                DynamicMapSizeSettings.RecommendedMaxDimension));
 
             // The measured height plus 12 pixels of padding is read before End, and it sizes the
             // view on the next frame.
@@ -199,8 +207,8 @@ namespace DynamicMapSize
 
             var settings = DynamicMapSizeSettingsProvider.ActiveSettings;
             // Falls back to 250x250 when there are no active settings.
-            chosenWidth = settings?.MapWidth ?? 250;
-            chosenHeight = settings?.MapHeight ?? 250;
+            chosenWidth = settings?.MapWidth ?? DynamicMapSizeSettings.DefaultMapDimension;
+            chosenHeight = settings?.MapHeight ?? DynamicMapSizeSettings.DefaultMapDimension;
         }
 
         public override void DoWindowContents(Rect inRect)
@@ -254,10 +262,10 @@ namespace DynamicMapSize
                 listing,
                 DynamicMapSizeText.WidthValue(width),
                 ref width,
-                30,
-                1000,
-                30.ToString(),
-                1000.ToString()
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension,
+                DynamicMapSizeSettings.MinSizePerDimension.ToString(),
+                DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
             chosenWidth = width;
 
@@ -266,16 +274,18 @@ namespace DynamicMapSize
                 listing,
                 DynamicMapSizeText.HeightValue(height),
                 ref height,
-                30,
-                1000,
-                30.ToString(),
-                1000.ToString()
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension,
+                DynamicMapSizeSettings.MinSizePerDimension.ToString(),
+                DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
             chosenHeight = height;
 
             listing.Label(DynamicMapSizeText.NextMapSize(chosenWidth, chosenHeight));
             listing.Label("Performance note: Very large maps can heavily impact TPS/FPS.");
-            listing.Label(DynamicMapSizeText.RecommendedSize(250, 350));
+            listing.Label(DynamicMapSizeText.RecommendedSize(
+                DynamicMapSizeSettings.RecommendedMinDimension,
+                DynamicMapSizeSettings.RecommendedMaxDimension));
             CompactUi.SectionGap(listing);
 
             if (CompactUi.DrawPrimaryButton(listing, "Apply and continue"))

@@ -355,8 +355,8 @@ namespace DynamicMapSize
         public const int RecommendedMinDimension = 250;
         public const int RecommendedMaxDimension = 350;
 
-        public int MapWidth = 250;
-        public int MapHeight = 250;
+        public int MapWidth = DefaultMapDimension;
+        public int MapHeight = DefaultMapDimension;
         /// <summary>
         /// Either flag makes ShouldOverride true. Only NextMapOnlyPending is cleared by
         /// ConsumeOneShot, so AlwaysOverride stays on across maps.
@@ -373,9 +373,9 @@ namespace DynamicMapSize
         public bool ShowExperimentalTools = true;
         public bool OverridePlayableArea;
         public bool RemoveMapLimit;
-        public int BuildableBorderCells = 10;
-        public int ZoneBorderCells = 5;
-        public int SettlementBorderCells = 12;
+        public int BuildableBorderCells = PlayableAreaUtility.VanillaBuildableBorder;
+        public int ZoneBorderCells = PlayableAreaUtility.VanillaZoneBorder;
+        public int SettlementBorderCells = PlayableAreaUtility.VanillaSettlementBorder;
         public int SelectedPreset;
         public bool PersistentBoundaryOverlay;
         public int BuildableOverlayColor = (int)SimpleColor.Cyan;
@@ -391,8 +391,8 @@ namespace DynamicMapSize
         /// </summary>
         public void Clamp()
         {
-            MapWidth = Mathf.Clamp(MapWidth, 30, 1000);
-            MapHeight = Mathf.Clamp(MapHeight, 30, 1000);
+            MapWidth = Mathf.Clamp(MapWidth, MinSizePerDimension, MaxSizePerDimension);
+            MapHeight = Mathf.Clamp(MapHeight, MinSizePerDimension, MaxSizePerDimension);
             BuildableBorderCells = Mathf.Clamp(BuildableBorderCells, 0, 500);
             ZoneBorderCells = Mathf.Clamp(ZoneBorderCells, 0, 500);
             SettlementBorderCells = Mathf.Clamp(SettlementBorderCells, 0, 500);
@@ -454,8 +454,8 @@ namespace DynamicMapSize
         {
             // Reads a single legacy size key and uses it as the default for both width and height.
             // Example: a file with mapSize 300 and no mapWidth or mapHeight loads as 300 by 300.
-            int legacySavedSize = 250;
-            Scribe_Values.Look(ref legacySavedSize, "mapSize", 250);
+            int legacySavedSize = DefaultMapDimension;
+            Scribe_Values.Look(ref legacySavedSize, "mapSize", DefaultMapDimension);
             Scribe_Values.Look(ref MapWidth, "mapWidth", legacySavedSize);
             Scribe_Values.Look(ref MapHeight, "mapHeight", legacySavedSize);
             Scribe_Values.Look(ref AlwaysOverride, "alwaysOverride", false);
@@ -466,9 +466,9 @@ namespace DynamicMapSize
             Scribe_Values.Look(ref ShowExperimentalTools, "showExperimentalTools", true);
             Scribe_Values.Look(ref OverridePlayableArea, "overridePlayableArea", false);
             Scribe_Values.Look(ref RemoveMapLimit, "removeMapLimit", false);
-            Scribe_Values.Look(ref BuildableBorderCells, "buildableBorderCells", 10);
-            Scribe_Values.Look(ref ZoneBorderCells, "zoneBorderCells", 5);
-            Scribe_Values.Look(ref SettlementBorderCells, "settlementBorderCells", 12);
+            Scribe_Values.Look(ref BuildableBorderCells, "buildableBorderCells", PlayableAreaUtility.VanillaBuildableBorder);
+            Scribe_Values.Look(ref ZoneBorderCells, "zoneBorderCells", PlayableAreaUtility.VanillaZoneBorder);
+            Scribe_Values.Look(ref SettlementBorderCells, "settlementBorderCells", PlayableAreaUtility.VanillaSettlementBorder);
             Scribe_Values.Look(ref SelectedPreset, "selectedPreset", (int)DynamicMapSizePreset.Vanilla);
             Scribe_Values.Look(ref PersistentBoundaryOverlay, "persistentBoundaryOverlay", false);
             Scribe_Values.Look(ref BuildableOverlayColor, "buildableOverlayColor", (int)SimpleColor.Cyan);

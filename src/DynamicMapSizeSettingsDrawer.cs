@@ -366,20 +366,20 @@ namespace DynamicMapSize
             CompactUi.DrawSliderWithLabel(listing,
                 DynamicMapSizeText.WidthValue(width),
                 ref width,
-                30,
-                1000,
-                "30",
-                "1000");
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension,
+                DynamicMapSizeSettings.MinSizePerDimension.ToString(),
+                DynamicMapSizeSettings.MaxSizePerDimension.ToString());
             settings.MapWidth = width;
 
             int height = settings.MapHeight;
             CompactUi.DrawSliderWithLabel(listing,
                 DynamicMapSizeText.HeightValue(height),
                 ref height,
-                30,
-                1000,
-                "30",
-                "1000");
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension,
+                DynamicMapSizeSettings.MinSizePerDimension.ToString(),
+                DynamicMapSizeSettings.MaxSizePerDimension.ToString());
             settings.MapHeight = height;
             // The preset is re-derived from the current size every frame, so the stored preset
             // follows whatever FindMatchingPreset reports once a slider moves.
@@ -391,9 +391,13 @@ namespace DynamicMapSize
             listing.Label(DynamicMapSizeText.MapFootprint(settings.MapWidth, settings.MapHeight));
             DrawMapPreview(listing, settings.MapWidth, settings.MapHeight);
             DrawPerformanceIndicator(listing, settings.MapWidth, settings.MapHeight);
-            listing.Label(DynamicMapSizeText.Range(30, 1000));
+            listing.Label(DynamicMapSizeText.Range(
+                DynamicMapSizeSettings.MinSizePerDimension,
+                DynamicMapSizeSettings.MaxSizePerDimension));
             listing.Label("Performance note: Larger maps can significantly reduce TPS/FPS and increase save/load times.");
-            listing.Label(DynamicMapSizeText.RecommendedSize(250, 350));
+            listing.Label(DynamicMapSizeText.RecommendedSize(
+                DynamicMapSizeSettings.RecommendedMinDimension,
+                DynamicMapSizeSettings.RecommendedMaxDimension));
             CompactUi.SectionGap(listing);
             // Arming and disarming flip the one-time flag and persist it when the global profile
             // is active; GetOverrideModeLabel reports the flag on the overview.
@@ -553,8 +557,11 @@ namespace DynamicMapSize
                 listing.Label("Enable border override and disable Remove map limit to edit border sliders.");
             }
 
-            // The vanilla reference values are passed as literals rather than read from the game.
-            listing.Label(DynamicMapSizeText.VanillaDefaults(10, 5, 12));
+            // The vanilla reference values are passed as constants rather than read from the game.
+            listing.Label(DynamicMapSizeText.VanillaDefaults(
+                PlayableAreaUtility.VanillaBuildableBorder,
+                PlayableAreaUtility.VanillaZoneBorder,
+                PlayableAreaUtility.VanillaSettlementBorder));
 
             if (!controlsEnabled)
             {

@@ -528,7 +528,7 @@ namespace DynamicMapSize
         {
             return PatchInstructionUtility.ReplaceCloseToEdgeConstant(
                 instructions,
-                10,
+                PlayableAreaUtility.VanillaBuildableBorder,
                 CloseToEdgeMethod,
                 GetDynamicBorderMethod,
                 nameof(GenGrid.InNoBuildEdgeArea)
@@ -558,7 +558,7 @@ namespace DynamicMapSize
         {
             return PatchInstructionUtility.ReplaceCloseToEdgeConstant(
                 instructions,
-                5,
+                PlayableAreaUtility.VanillaZoneBorder,
                 CloseToEdgeMethod,
                 GetDynamicBorderMethod,
                 nameof(GenGrid.InNoZoneEdgeArea)
@@ -593,7 +593,7 @@ namespace DynamicMapSize
         {
             return PatchInstructionUtility.ReplaceConstantBeforeMethodCall(
                 instructions,
-                10,
+                PlayableAreaUtility.VanillaBuildableBorder,
                 DrawMapEdgeLinesMethod,
                 GetDynamicBorderMethod,
                 $"{nameof(GenDraw)}.{nameof(GenDraw.DrawNoBuildEdgeLines)}"
@@ -623,7 +623,7 @@ namespace DynamicMapSize
         {
             return PatchInstructionUtility.ReplaceConstantBeforeMethodCall(
                 instructions,
-                5,
+                PlayableAreaUtility.VanillaZoneBorder,
                 DrawMapEdgeLinesMethod,
                 GetDynamicBorderMethod,
                 $"{nameof(GenDraw)}.{nameof(GenDraw.DrawNoZoneEdgeLines)}"
@@ -670,7 +670,8 @@ namespace DynamicMapSize
             // which also matters because the Insert has shifted every later index by one.
             for (int i = 0; i < list.Count - 1; i++)
             {
-                if (PatchInstructionUtility.IsLoadInt(list[i], 12) && list[i + 1].Calls(BoundsRectMethod))
+                if (PatchInstructionUtility.IsLoadInt(list[i], PlayableAreaUtility.VanillaSettlementBorder) &&
+                    list[i + 1].Calls(BoundsRectMethod))
                 {
                     list[i] = new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_2);
                     list.Insert(i + 1, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, GetSettlementBorderMethod));

@@ -10,9 +10,9 @@ namespace DynamicMapSize
 {
     public static class PlayableAreaUtility
     {
-        private const int VanillaBuildableBorder = 10;
-        private const int VanillaZoneBorder = 5;
-        private const int VanillaSettlementBorder = 12;
+        internal const int VanillaBuildableBorder = 10;
+        internal const int VanillaZoneBorder = 5;
+        internal const int VanillaSettlementBorder = 12;
 
         public static int GetBuildableBorder(Map map)
         {
