@@ -98,29 +98,25 @@ namespace DynamicMapSize
 
             // The label text is built from the value before the slider is drawn, so during a drag
             // it shows the previous frame's value.
-            int width = chosenWidth;
             CompactUi.DrawSliderWithLabel(
                 listing,
-                DynamicMapSizeText.WidthValue(width),
-                ref width,
+                DynamicMapSizeText.WidthValue(chosenWidth),
+                ref chosenWidth,
                 DynamicMapSizeSettings.MinSizePerDimension,
                 DynamicMapSizeSettings.MaxSizePerDimension,
                 DynamicMapSizeSettings.MinSizePerDimension.ToString(),
                 DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
-            chosenWidth = width;
 
-            int height = chosenHeight;
             CompactUi.DrawSliderWithLabel(
                 listing,
-                DynamicMapSizeText.HeightValue(height),
-                ref height,
+                DynamicMapSizeText.HeightValue(chosenHeight),
+                ref chosenHeight,
                 DynamicMapSizeSettings.MinSizePerDimension,
                 DynamicMapSizeSettings.MaxSizePerDimension,
                 DynamicMapSizeSettings.MinSizePerDimension.ToString(),
                 DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
-            chosenHeight = height;
 
             listing.Label(DynamicMapSizeText.TargetMapRerollSize(chosenWidth, chosenHeight));
             listing.Label(DynamicMapSizeText.RecommendedSize(
@@ -257,29 +253,25 @@ namespace DynamicMapSize
                 return;
             }
 
-            int width = chosenWidth;
             CompactUi.DrawSliderWithLabel(
                 listing,
-                DynamicMapSizeText.WidthValue(width),
-                ref width,
+                DynamicMapSizeText.WidthValue(chosenWidth),
+                ref chosenWidth,
                 DynamicMapSizeSettings.MinSizePerDimension,
                 DynamicMapSizeSettings.MaxSizePerDimension,
                 DynamicMapSizeSettings.MinSizePerDimension.ToString(),
                 DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
-            chosenWidth = width;
 
-            int height = chosenHeight;
             CompactUi.DrawSliderWithLabel(
                 listing,
-                DynamicMapSizeText.HeightValue(height),
-                ref height,
+                DynamicMapSizeText.HeightValue(chosenHeight),
+                ref chosenHeight,
                 DynamicMapSizeSettings.MinSizePerDimension,
                 DynamicMapSizeSettings.MaxSizePerDimension,
                 DynamicMapSizeSettings.MinSizePerDimension.ToString(),
                 DynamicMapSizeSettings.MaxSizePerDimension.ToString()
             );
-            chosenHeight = height;
 
             listing.Label(DynamicMapSizeText.NextMapSize(chosenWidth, chosenHeight));
             listing.Label("Performance note: Very large maps can heavily impact TPS/FPS.");

@@ -360,27 +360,22 @@ namespace DynamicMapSize
             DrawPresetButtons(listing);
 
             CompactUi.SectionGap(listing);
-            // Width and height go through locals because the slider needs a ref; both sliders span
-            // 30 to 1000 cells.
-            int width = settings.MapWidth;
+            // The sliders bind to the profile's fields by ref; both span 30 to 1000 cells.
             CompactUi.DrawSliderWithLabel(listing,
-                DynamicMapSizeText.WidthValue(width),
-                ref width,
+                DynamicMapSizeText.WidthValue(settings.MapWidth),
+                ref settings.MapWidth,
                 DynamicMapSizeSettings.MinSizePerDimension,
                 DynamicMapSizeSettings.MaxSizePerDimension,
                 DynamicMapSizeSettings.MinSizePerDimension.ToString(),
                 DynamicMapSizeSettings.MaxSizePerDimension.ToString());
-            settings.MapWidth = width;
 
-            int height = settings.MapHeight;
             CompactUi.DrawSliderWithLabel(listing,
-                DynamicMapSizeText.HeightValue(height),
-                ref height,
+                DynamicMapSizeText.HeightValue(settings.MapHeight),
+                ref settings.MapHeight,
                 DynamicMapSizeSettings.MinSizePerDimension,
                 DynamicMapSizeSettings.MaxSizePerDimension,
                 DynamicMapSizeSettings.MinSizePerDimension.ToString(),
                 DynamicMapSizeSettings.MaxSizePerDimension.ToString());
-            settings.MapHeight = height;
             // The preset is re-derived from the current size every frame, so the stored preset
             // follows whatever FindMatchingPreset reports once a slider moves.
             settings.SelectedPreset = (int)DynamicMapSizePresetUtility.FindMatchingPreset(settings.MapWidth, settings.MapHeight);
@@ -513,37 +508,30 @@ namespace DynamicMapSize
             // Nested inside the outer enabled scope; the pops below run in reverse order of the
             // pushes.
             bool valuesEnabled = CompactUi.PushEnabled(canEditValues);
-            // Each border slider runs 0 to 500 cells and writes back through a local on every
-            // frame.
-            int buildable = settings.BuildableBorderCells;
+            // Each border slider runs 0 to 500 cells and writes the field by ref on every frame.
             CompactUi.DrawSliderWithLabel(listing,
-                DynamicMapSizeText.BuildableBorderCells(buildable),
-                ref buildable,
+                DynamicMapSizeText.BuildableBorderCells(settings.BuildableBorderCells),
+                ref settings.BuildableBorderCells,
                 0,
                 500,
                 "0",
                 "500");
-            settings.BuildableBorderCells = buildable;
 
-            int zone = settings.ZoneBorderCells;
             CompactUi.DrawSliderWithLabel(listing,
-                DynamicMapSizeText.ZoneBorderCells(zone),
-                ref zone,
+                DynamicMapSizeText.ZoneBorderCells(settings.ZoneBorderCells),
+                ref settings.ZoneBorderCells,
                 0,
                 500,
                 "0",
                 "500");
-            settings.ZoneBorderCells = zone;
 
-            int settlement = settings.SettlementBorderCells;
             CompactUi.DrawSliderWithLabel(listing,
-                DynamicMapSizeText.SettlementBorderCells(settlement),
-                ref settlement,
+                DynamicMapSizeText.SettlementBorderCells(settings.SettlementBorderCells),
+                ref settings.SettlementBorderCells,
                 0,
                 500,
                 "0",
                 "500");
-            settings.SettlementBorderCells = settlement;
             CompactUi.PopEnabled(valuesEnabled);
 
             CompactUi.PopEnabled(wasEnabled);
