@@ -3,7 +3,7 @@
  * sit in nested static classes grouped by role: action captions, section headings, descriptions
  * and tooltips, shared field names, dialog text and tab captions. The methods splice numbers or
  * caller-supplied strings into fixed templates. WidthValue, HeightValue and the three border
- * methods build their text from the Major field names, so renaming a label there changes both the
+ * methods build their text from the Common field names, so renaming a label there changes both the
  * caption and its value line. Every member is static, and no state is kept; each method depends
  * only on its arguments.
  */
@@ -16,17 +16,17 @@ namespace DynamicMapSize
     internal static class DynamicMapSizeText
     {
         /// <summary>
-        /// Takes its label from Major.Width, so the caption and this value line change together;
+        /// Takes its label from Common.Width, so the caption and this value line change together;
         /// WidthValue(250) gives "Width: 250".
         /// </summary>
         internal static string WidthValue(int width)
         {
-            return string.Format("{0}: {1}", Major.Width, width);
+            return string.Format("{0}: {1}", Common.Width, width);
         }
 
         internal static string HeightValue(int height)
         {
-            return string.Format("{0}: {1}", Major.Height, height);
+            return string.Format("{0}: {1}", Common.Height, height);
         }
 
         /// <summary>
@@ -123,14 +123,14 @@ namespace DynamicMapSize
         }
 
         /// <summary>
-        /// The three border methods reuse the Major border labels; BuildableBorderCells(10) gives
+        /// The three border methods reuse the Common border labels; BuildableBorderCells(10) gives
         /// "Buildable border cells: 10".
         /// </summary>
         internal static string BuildableBorderCells(int value)
         {
             return string.Format(
                 "{0}: {1}",
-                Major.BuildableBorderCells,
+                Common.BuildableBorderCells,
                 value
             );
         }
@@ -139,7 +139,7 @@ namespace DynamicMapSize
         {
             return string.Format(
                 "{0}: {1}",
-                Major.ZoneBorderCells,
+                Common.ZoneBorderCells,
                 value
             );
         }
@@ -148,7 +148,7 @@ namespace DynamicMapSize
         {
             return string.Format(
                 "{0}: {1}",
-                Major.SettlementBorderCells,
+                Common.SettlementBorderCells,
                 value
             );
         }
@@ -482,7 +482,7 @@ namespace DynamicMapSize
                 "Dynamic Map Size Snapshot settings failed to render. Check Player.log for details.";
 
             /// <summary>
-            /// ReadOnlyUntilSave, SectionLockedUntilSave and Major.Locked are three phrasings of
+            /// ReadOnlyUntilSave, SectionLockedUntilSave and Common.Locked are three phrasings of
             /// the same lock that applies while no save is loaded.
             /// </summary>
             internal const string ReadOnlyUntilSave =
@@ -495,7 +495,7 @@ namespace DynamicMapSize
         /// Width, Height and the three border names also feed the value-line methods at the top of
         /// this class, so editing them changes both the field captions and the value lines.
         /// </summary>
-        internal static class Major
+        internal static class Common
         {
             internal const string Width = "Width";
             internal const string Height = "Height";
