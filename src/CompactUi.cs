@@ -52,7 +52,7 @@ internal static class CompactUi
         Widgets.DrawBoxSolid(new Rect(rect.x, rect.y, 6f, rect.height), AccentColor);
 
         Rect titleRect = new Rect(rect.x + 12f, rect.y + 8f, rect.width - 18f, 30f);
-        Rect subtitleRect = new Rect(rect.x + 12f, rect.y + 36f, rect.width - 18f, SliderHeight);
+        Rect subtitleRect = new Rect(rect.x + 12f, rect.y + 36f, rect.width - 18f, 26f);
         var oldFont = Text.Font;
         var oldColor = GUI.color;
 
